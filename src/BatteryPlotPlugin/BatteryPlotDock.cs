@@ -360,6 +360,10 @@ namespace BatteryPlotPlugin
 
         private void LivePlotOxy_Paint(object sender, PaintEventArgs e)
         {
+            if (IsBatteryWrong)
+            {
+                DrawAlertOverlay(e.Graphics, "Battery voltage is lower than expected");
+            }
         }
 
         private void DrawAlertOverlay(Graphics g, string message)
@@ -511,7 +515,7 @@ namespace BatteryPlotPlugin
                 PlotVoltage.Points.Last().Y < _batteryCells * 3.5 //3.5 volts is per cell minimum
                 )
             {
-                if (battFaillTimeStart.AddSeconds(BATT_FAIL_TIME_LIMIT) > DateTime.Now)
+                if (battFaillTimeStart.AddSeconds(BATT_FAIL_TIME_LIMIT) < DateTime.Now)
                 {
                     IsBatteryWrong = true;
                 }
