@@ -88,7 +88,10 @@ namespace OxyPlot.WindowsForms
         {
             if (points.Count > 1 && stroke.IsVisible() && thickness > 0)
             {
-                g.DrawLines(NewPen(stroke, thickness, dashArray), ToPoints(points));
+                using (Pen pen = NewPen(stroke, thickness, dashArray))
+                {
+                    g.DrawLines(pen, ToPoints(points));
+                }
             }
         }
 
@@ -98,13 +101,20 @@ namespace OxyPlot.WindowsForms
             {
                 return;
             }
+            PointF[] polygon = ToPoints(points);
             if (fill.IsVisible())
             {
-                g.FillPolygon(new SolidBrush(ToColor(fill)), ToPoints(points));
+                using (Brush brush = new SolidBrush(ToColor(fill)))
+                {
+                    g.FillPolygon(brush, polygon);
+                }
             }
             if (stroke.IsVisible() && thickness > 0)
             {
-                g.DrawPolygon(NewPen(stroke, thickness, dashArray), ToPoints(points));
+                using (Pen pen = NewPen(stroke, thickness, dashArray))
+                {
+                    g.DrawPolygon(pen, polygon);
+                }
             }
         }
 
@@ -114,15 +124,18 @@ namespace OxyPlot.WindowsForms
             {
                 return;
             }
-            Font font = NewFont(fontFamily, fontSize, fontWeight);
-            SizeF size = g.MeasureString(text, font);
-            float dx = halign == HorizontalAlignment.Center ? -size.Width / 2 : halign == HorizontalAlignment.Right ? -size.Width : 0;
-            float dy = valign == VerticalAlignment.Middle ? -size.Height / 2 : valign == VerticalAlignment.Bottom ? -size.Height : 0;
-            Matrix transform = g.Transform;
-            g.TranslateTransform((float)p.X, (float)p.Y);
-            g.RotateTransform((float)rotate);
-            g.DrawString(text, font, new SolidBrush(ToColor(fill)), dx, dy);
-            g.Transform = transform;
+            using (Font font = NewFont(fontFamily, fontSize, fontWeight))
+            using (Brush brush = new SolidBrush(ToColor(fill)))
+            {
+                SizeF size = g.MeasureString(text, font);
+                float dx = halign == HorizontalAlignment.Center ? -size.Width / 2 : halign == HorizontalAlignment.Right ? -size.Width : 0;
+                float dy = valign == VerticalAlignment.Middle ? -size.Height / 2 : valign == VerticalAlignment.Bottom ? -size.Height : 0;
+                Matrix transform = g.Transform;
+                g.TranslateTransform((float)p.X, (float)p.Y);
+                g.RotateTransform((float)rotate);
+                g.DrawString(text, font, brush, dx, dy);
+                g.Transform = transform;
+            }
         }
 
         public override OxySize MeasureText(string text, string fontFamily, double fontSize, double fontWeight)
@@ -131,8 +144,11 @@ namespace OxyPlot.WindowsForms
             {
                 return OxySize.Empty;
             }
-            SizeF size = g.MeasureString(text, NewFont(fontFamily, fontSize, fontWeight));
-            return new OxySize(size.Width, size.Height);
+            using (Font font = NewFont(fontFamily, fontSize, fontWeight))
+            {
+                SizeF size = g.MeasureString(text, font);
+                return new OxySize(size.Width, size.Height);
+            }
         }
 
         public override void PushClip(OxyRect clippingRectangle)
