@@ -76,11 +76,15 @@ namespace BatteryPlotPlugin
             if (System.IO.File.Exists(filepath))
             {
                 batCurve.Clear();
-                foreach (string[] percToVolt in System.IO.File.ReadLines(@filepath).Select(a => a.Split(';')))
+                foreach (string[] percToVolt in System.IO.File.ReadLines(@filepath).Select(a => a.Split(';')).Where(a => a.Length > 1))
                 {
                     string value = percToVolt[1].Replace('\"', ' ');
                     value = value.Replace(',', '.');
-                    int key = int.Parse(percToVolt[0], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture);
+                    int key;
+                    if (!int.TryParse(percToVolt[0], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out key))
+                    {
+                        continue; // blank line or header row
+                    }
                     if (key == -1)
                     {
                         _batteryInternalResitanceOhm = float.Parse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture);

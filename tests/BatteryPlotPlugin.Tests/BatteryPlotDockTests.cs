@@ -118,6 +118,23 @@ namespace BatteryPlotPlugin.Tests
         }
 
         [Fact]
+        public void ACurveFileWithAHeaderRowAndABlankLineStillLoads()
+        {
+            string file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "batt_data", "batt_4S8000.csv");
+            System.IO.File.WriteAllText(file, "mAh;V\n\n0;16.8\n8000;12.0\n-1;0.05\n");
+            try
+            {
+                Connect(16.8f, 2, 0, new Dictionary<string, double> { { "BAT1_N_CELLS", 4 }, { "BAT1_CAPACITY", 8000 } });
+                Tick();
+                Assert.Equal(16.8 - 2 * 0.05, Series("Expected voltage (V)").Points.Single().Y, 4);
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void LowVoltageSetsTheAlertAndDrawsIt()
         {
             Connect(26f, 0, 0);
