@@ -1,6 +1,5 @@
 using GDPlugin;
 using DarkUI.Docking;
-using BatteryPlotPlugin;
 
 namespace BatteryPlotPlugin
 {
