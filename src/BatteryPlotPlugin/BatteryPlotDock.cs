@@ -65,7 +65,7 @@ namespace BatteryPlotPlugin
             filepath = System.IO.Path.Combine(Settings.GetUserPluginsDirectory(), "batt_data", fileName);
             if (!System.IO.File.Exists(filepath))
             {
-                filepath = @String.Format(@"Plugins\batt_data\{0}", fileName);
+                filepath = String.Format(@"Plugins\batt_data\{0}", fileName);
             }
 
             if (!System.IO.File.Exists(filepath))
@@ -76,7 +76,7 @@ namespace BatteryPlotPlugin
             if (System.IO.File.Exists(filepath))
             {
                 batCurve.Clear();
-                foreach (string[] percToVolt in System.IO.File.ReadLines(@filepath).Select(a => a.Split(';')).Where(a => a.Length > 1))
+                foreach (string[] percToVolt in System.IO.File.ReadLines(filepath).Select(a => a.Split(';')).Where(a => a.Length > 1))
                 {
                     string value = percToVolt[1].Replace('\"', ' ');
                     value = value.Replace(',', '.');
