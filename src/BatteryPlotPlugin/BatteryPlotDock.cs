@@ -103,7 +103,7 @@ namespace BatteryPlotPlugin
             }
             else if (batCurve.Count > 0)
             {
-                float ratio = (float)_batteryCapacity / (float)batCurve.Last().Key;
+                float ratio = (float)_batteryCapacity / batCurve.Last().Key;
                 SortedDictionary<int, float> newBatCurve = new SortedDictionary<int, float>();
                 for (int i = 0; i < batCurve.Count; i++)
                 {
@@ -344,7 +344,7 @@ namespace BatteryPlotPlugin
             }
 
             timeStart = DateTime.Now;
-            timer1.Interval = (int)PLOT_UPDATE_INTERVAL_S * 1000;
+            timer1.Interval = PLOT_UPDATE_INTERVAL_S * 1000;
             _clearPlotOnReconnect = false;
             timer1.Enabled = true;
         }
