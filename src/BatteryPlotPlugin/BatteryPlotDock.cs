@@ -118,9 +118,7 @@ namespace BatteryPlotPlugin
 
         private float GetVoltageLoad(float U0_a, float I)
         {
-            float R = _batteryInternalResitanceOhm;
-            float load = U0_a - I * R;
-            return load;
+            return U0_a - I * _batteryInternalResitanceOhm;
         }
         public void SetBatteryCells(int bat_n_cells)
         {
@@ -456,8 +454,7 @@ namespace BatteryPlotPlugin
                             .FirstOrDefault();
                     if (pair != null)
                     {
-                        float U0 = 0;
-                        U0 = batCurve[pair.A];
+                        float U0 = batCurve[pair.A];
                         yExpVolt = GetVoltageLoad(U0, current);
                     }
                 }
@@ -508,8 +505,7 @@ namespace BatteryPlotPlugin
 
                 if (!(Double.IsNaN(x1) || Double.IsNaN(x2)))
                 {
-                    double summand = x1 - x2;
-                    deltaOfVoltages += summand;
+                    deltaOfVoltages += x1 - x2;
                 }
             }
             deltaOfVoltages /= BATT_FAIL_PROBES_MAX;
