@@ -128,11 +128,11 @@ namespace BatteryPlotPlugin
                 ReadCSV(ref _batCurve);
             }
         }
-        public void UpdateReferenceConsumedCapacity(SortedDictionary<int, float> batCurve, float _batteryInternalResitanceOhm)
+        public void UpdateReferenceConsumedCapacity(SortedDictionary<int, float> batCurve, float batteryInternalResitanceOhm)
         {
             double currentBatteryVoltage = MainView.MavConnection.CurrentState.VehicleBateryVoltage;
             double currentBatteryCurrent = MainView.MavConnection.CurrentState.VehicleBatteryCurrent;
-            double openCircuitVoltage = currentBatteryVoltage + currentBatteryCurrent * _batteryInternalResitanceOhm;
+            double openCircuitVoltage = currentBatteryVoltage + currentBatteryCurrent * batteryInternalResitanceOhm;
             
             int ref_capacity = batCurve
                 .Where(kv => kv.Value >= openCircuitVoltage)
