@@ -500,12 +500,12 @@ namespace BatteryPlotPlugin
 
             for (int i = min; i < max; i++)
             {
-                double x1 = PlotExpVoltage.Points[i].Y;
-                double x2 = PlotVoltage.Points[i].Y;
+                double expectedVoltage = PlotExpVoltage.Points[i].Y;
+                double measuredVoltage = PlotVoltage.Points[i].Y;
 
-                if (!(Double.IsNaN(x1) || Double.IsNaN(x2)))
+                if (!(Double.IsNaN(expectedVoltage) || Double.IsNaN(measuredVoltage)))
                 {
-                    deltaOfVoltages += x1 - x2;
+                    deltaOfVoltages += expectedVoltage - measuredVoltage;
                 }
             }
             deltaOfVoltages /= BATT_FAIL_PROBES_MAX;
