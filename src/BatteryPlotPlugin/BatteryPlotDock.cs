@@ -76,12 +76,12 @@ namespace BatteryPlotPlugin
             if (System.IO.File.Exists(filepath))
             {
                 batCurve.Clear();
-                foreach (string[] percToVolt in System.IO.File.ReadLines(filepath).Select(a => a.Split(';')).Where(a => a.Length > 1))
+                foreach (string[] consumedToVolt in System.IO.File.ReadLines(filepath).Select(a => a.Split(';')).Where(a => a.Length > 1))
                 {
-                    string value = percToVolt[1].Replace('\"', ' ');
+                    string value = consumedToVolt[1].Replace('\"', ' ');
                     value = value.Replace(',', '.');
                     int key;
-                    if (!int.TryParse(percToVolt[0], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out key))
+                    if (!int.TryParse(consumedToVolt[0], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out key))
                     {
                         continue; // blank line or header row
                     }
@@ -94,7 +94,7 @@ namespace BatteryPlotPlugin
                         try
                         {
                             batCurve.Add(
-                                int.Parse(percToVolt[0], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture), 
+                                int.Parse(consumedToVolt[0], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture), 
                                 float.Parse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture));
                         }
                         catch { }
