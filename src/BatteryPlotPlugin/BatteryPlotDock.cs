@@ -94,7 +94,7 @@ namespace BatteryPlotPlugin
                         try
                         {
                             batCurve.Add(
-                                int.Parse(consumedToVolt[0], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture), 
+                                key, 
                                 float.Parse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture));
                         }
                         catch { }
